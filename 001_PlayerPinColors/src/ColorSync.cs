@@ -474,7 +474,7 @@ namespace PlayerPinColors
                     character.PlatformId));
             }
 
-            if (ModConfig.UniqueColorCheckScope.Value == UniqueColorCheckScope.World)
+            if (ModConfig.UniqueColorCheckScope.Value == ModConfig.UniqueColorScope.AllSavedCharacters)
             {
                 foreach (CharacterColorRecord saved in SavedColors.All())
                 {
@@ -582,7 +582,7 @@ namespace PlayerPinColors
 
             // In World scope, saved colors of characters not online also count. The requester's
             // platform id is passed along, or null when its character cannot be identified.
-            if (ModConfig.UniqueColorCheckScope.Value == UniqueColorCheckScope.World)
+            if (ModConfig.UniqueColorCheckScope.Value == ModConfig.UniqueColorScope.AllSavedCharacters)
             {
                 string platformId = TryGetCharacter(peerId, out CharacterIdentity character) ? character.PlatformId : null;
                 taken.AddRange(SavedColors.SavedPrimaries(platformId));

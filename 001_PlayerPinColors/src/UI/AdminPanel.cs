@@ -664,15 +664,20 @@ namespace PlayerPinColors.UI
 
             ResetConfirm();
             UpdateSelectionControls();
-            // The status stays "Deleting..." until the next listing arrives through Show.
-            _status.text = AdminCommand.RequestDelete(chosen) ? "Deleting..." : "Not connected to a server.";
+            // The status stays "Deleting..." until the next listing arrives through Show, which a
+            // host shows inside RequestDelete, so it is set first.
+            _status.text = "Deleting...";
+            if (!AdminCommand.RequestDelete(chosen))
+                _status.text = "Not connected to a server.";
         }
 
         private static void OnRefresh()
         {
             ResetConfirm();
             UpdateSelectionControls();
-            _status.text = AdminCommand.RequestList() ? "Refreshing..." : "Not connected to a server.";
+            _status.text = "Refreshing...";
+            if (!AdminCommand.RequestList())
+                _status.text = "Not connected to a server.";
         }
 
         private static RectTransform CreateRect(string name, Transform parent)

@@ -148,7 +148,8 @@ namespace PlayerPinColors.Host
         /// <summary>
         /// A plain line is a console command. Lines starting with '/' act for the player:
         /// /map open|close, /click NAME, /type NAME TEXT, /key KEY, /hover NAME, /drag NAME DX DY,
-        /// /complete COMMAND, /wait FRAMES, /ui and /quit. NAME#N picks the Nth object of that name.
+        /// /complete COMMAND, /wait FRAMES, /ui and /quit. NAME#N picks the Nth object of that name;
+        /// a NAME with '/' is the end of an object's path.
         /// </summary>
         public static void Handle(string line)
         {
@@ -161,7 +162,7 @@ namespace PlayerPinColors.Host
                 return;
             }
 
-            string argument = words.Length > 1 ? words[1] : string.Empty;
+            string argument = string.Join(" ", words.Skip(1));
             switch (words[0])
             {
                 case "/map":
@@ -171,7 +172,7 @@ namespace PlayerPinColors.Host
                     Click(Find(argument));
                     break;
                 case "/type":
-                    InputField field = Find(argument)?.GetComponent<InputField>();
+                    InputField field = Find(words.Length > 1 ? words[1] : string.Empty)?.GetComponent<InputField>();
                     string text = words.Length > 2 ? string.Join(" ", words.Skip(2)) : string.Empty;
                     if (field != null)
                     {
@@ -186,7 +187,8 @@ namespace PlayerPinColors.Host
                     Hover(Find(argument));
                     break;
                 case "/drag":
-                    Drag(Find(argument), new Vector2(Number(words, 2), Number(words, 3)));
+                    Drag(Find(string.Join(" ", words.Skip(1).Take(words.Length - 3))),
+                        new Vector2(Number(words, words.Length - 2), Number(words, words.Length - 1)));
                     break;
                 case "/complete":
                     ConsoleCommand command = CommandManager.Instance.CustomCommands.FirstOrDefault(c => c.Name == argument);
@@ -227,8 +229,9 @@ namespace PlayerPinColors.Host
                 index = n;
                 plain = name.Substring(0, hash);
             }
+            // A name with '/' is the end of a path: "Row Bob/Toggle".
             GameObject found = Resources.FindObjectsOfTypeAll<GameObject>()
-                .Where(go => go.activeInHierarchy && go.name == plain)
+                .Where(go => go.activeInHierarchy && (go.name == plain || PathOf(go.transform).EndsWith("/" + plain, StringComparison.Ordinal)))
                 .Skip(index - 1)
                 .FirstOrDefault();
             if (found == null)
@@ -302,7 +305,7 @@ namespace PlayerPinColors.Host
                             shown.Add($"text \"{label.text}\" {Hex(label.color)}");
                             break;
                         case Image image:
-                            shown.Add($"image {(image.sprite != null ? image.sprite.name : "none")} {Hex(image.color)}");
+                            shown.Add($"image {(image.sprite != null ? image.sprite.name + " " + Pixels(image.sprite) : "none")} {Hex(image.color)}");
                             break;
                         case Toggle toggle:
                             shown.Add(toggle.isOn ? "toggle on" : "toggle off");
@@ -322,6 +325,11 @@ namespace PlayerPinColors.Host
                     PathOf(go.transform), string.Join(", ", shown), corners[0].x, corners[0].y, corners[2].x, corners[2].y, go.transform.lossyScale.x));
             }
         }
+
+        /// <summary>The sprite's three most common opaque colours, as the eye would see it.</summary>
+        private static string Pixels(Sprite sprite) =>
+            "[" + string.Join(" ", sprite.texture.GetPixels32().Where(p => p.a > 0).GroupBy(p => Hex(p))
+                .OrderByDescending(g => g.Count()).Take(3).Select(g => g.Key)) + "]";
 
         private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 

@@ -269,7 +269,6 @@ public class Minimap : MonoBehaviour
     public class PinData
     {
         public string m_name;
-        public PinType m_type;
         public Sprite m_icon;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
@@ -368,7 +367,6 @@ public class Minimap : MonoBehaviour
                 new Vector2(120f, 20f)).gameObject.AddComponent<TMP_Text>();
             m_playerPins.Add(new PinData
             {
-                m_type = PinType.Player,
                 m_icon = icon,
                 m_iconElement = image,
                 m_NamePinData = new PinNameData { PinNameText = label }

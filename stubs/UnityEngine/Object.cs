@@ -142,8 +142,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
 
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
-
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
@@ -248,22 +246,8 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool m_enabled = true;
-
-        public bool enabled
-        {
-            get => m_enabled;
-            set
-            {
-                if (value == m_enabled)
-                    return;
-                bool was = isActiveAndEnabled;
-                m_enabled = value;
-                (this as MonoBehaviour)?.ActiveChanged(was);
-            }
-        }
-
-        public bool isActiveAndEnabled => m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy;
+        /// <summary>Behaviours are never disabled on their own here, so this follows the object.</summary>
+        public bool isActiveAndEnabled => m_gameObject != null && m_gameObject.activeInHierarchy;
     }
 
     /// <summary>

@@ -21,8 +21,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public int childCount => m_children.Count;
-
         public virtual Vector3 localPosition
         {
             get => m_localPosition;
@@ -81,8 +79,6 @@ namespace UnityEngine
                 position = world;
             }
         }
-
-        public Transform GetChild(int index) => m_children[index];
 
         /// <summary>A child by name, or a path of names separated by '/'.</summary>
         public Transform Find(string path)
@@ -244,10 +240,10 @@ namespace UnityEngine
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect;
-            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
+            fourCornersArray[0] = TransformPoint(new Vector2(r.xMin, r.yMin));
+            fourCornersArray[1] = TransformPoint(new Vector2(r.xMin, r.yMax));
+            fourCornersArray[2] = TransformPoint(new Vector2(r.xMax, r.yMax));
+            fourCornersArray[3] = TransformPoint(new Vector2(r.xMax, r.yMin));
         }
 
         private Rect ParentRect => m_parent is RectTransform parentRect ? parentRect.rect : default;

@@ -405,7 +405,7 @@ namespace PlayerPinColors.Commands
             return ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
         }
 
-        static void Print(Terminal context, string message)
+        internal static void Print(Terminal context, string message)
         {
             if (context != null)
                 context.AddString(message);

@@ -82,13 +82,13 @@ namespace PlayerPinColors.Commands
         {
             if (args == null || args.Length == 0 || string.IsNullOrWhiteSpace(args[0]))
             {
-                Print(context, Usage);
+                AdminCommand.Print(context, Usage);
                 return;
             }
 
             if (ZNet.instance == null || ZRoutedRpc.instance == null)
             {
-                Print(context, "Join a world first.");
+                AdminCommand.Print(context, "Join a world first.");
                 return;
             }
 
@@ -106,7 +106,7 @@ namespace PlayerPinColors.Commands
             ZNetPeer server = ZNet.instance.GetServerPeer();
             if (server == null)
             {
-                Print(context, "Not connected to a server.");
+                AdminCommand.Print(context, "Not connected to a server.");
                 return;
             }
 
@@ -115,7 +115,7 @@ namespace PlayerPinColors.Commands
             pkg.Write(name);
             pkg.Write(platformId);
             ZRoutedRpc.instance.InvokeRoutedRPC(server.m_uid, RpcRequest, pkg);
-            Print(context, "Asking the server to forget the saved colors of " + name + "...");
+            AdminCommand.Print(context, "Asking the server to forget the saved colors of " + name + "...");
         }
 
         /// <summary>
@@ -271,31 +271,23 @@ namespace PlayerPinColors.Commands
             switch (result.Status)
             {
                 case ForgetStatus.NotAdmin:
-                    Print(_replyTo, "Only admins can forget saved pin colors.");
+                    AdminCommand.Print(_replyTo, "Only admins can forget saved pin colors.");
                     return;
                 case ForgetStatus.NotLoaded:
-                    Print(_replyTo,
+                    AdminCommand.Print(_replyTo,
                         "The server hasn't loaded this world's saved colors yet. Try again in a moment.");
                     return;
             }
 
             // The names on offer may include the ones just removed, so they are asked for again.
             _names = null;
-            Print(_replyTo, result.Removed > 0
+            AdminCommand.Print(_replyTo, result.Removed > 0
                 ? "Removed the saved colors of " + result.Removed + " character(s) named " + result.Name + "."
                 : "No saved colors for a character named " + result.Name + ".");
         }
 
         static List<string> SortedNames(IEnumerable<string> names) =>
             names.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList();
-
-        static void Print(Terminal context, string message)
-        {
-            if (context != null)
-                context.AddString(message);
-            else if (Console.instance != null)
-                Console.instance.Print(message);
-        }
 
         /// <summary>Sent as an int, so reordering these values changes the wire meaning.</summary>
         enum ForgetStatus { Ok, NotAdmin, NotLoaded }

@@ -19,6 +19,7 @@ public sealed class LogCleaner
     private const char MarkStart = '\u2068';
     private const char MarkEnd = '\u2069';
     private const string MarkedCategory = "Character";
+    private static readonly Regex Marked = new(MarkStart + "([^" + MarkEnd + "]*)" + MarkEnd);
 
     private readonly object _lock = new();
     // File names hold names lowercased, so values are matched ignoring case.
@@ -59,13 +60,12 @@ public sealed class LogCleaner
 
         lock (_lock)
         {
-            var marked = new Regex(Regex.Escape(MarkStart.ToString()) + "([^" + MarkEnd + "]*)" + MarkEnd);
-            foreach (Match match in marked.Matches(text))
+            foreach (Match match in Marked.Matches(text))
                 Register(MarkedCategory, match.Groups[1].Value);
 
             // One pass over the text, so a placeholder is never itself searched for names.
             var values = _placeholders.Keys.OrderByDescending(value => value.Length).Select(Regex.Escape);
-            var pattern = marked + (_placeholders.Count > 0 ? "|" + string.Join("|", values) : string.Empty);
+            var pattern = Marked + (_placeholders.Count > 0 ? "|" + string.Join("|", values) : string.Empty);
             return Regex.Replace(text, pattern, match =>
             {
                 var value = match.Groups[1].Success ? match.Groups[1].Value.Trim() : match.Value;

@@ -669,10 +669,11 @@ namespace PlayerPinColors
             PlayerColorSet canonical,
             Color[] suggestions)
         {
-            // _proposalId grows with every submit, so any reply to an older proposal is dropped.
-            // Only the newest request changes local colors. The host gets the same id back through
-            // the direct call in SendProposalResult.
-            if (requestId != _proposalId)
+            // _proposalId grows with every submit, so any reply to an older proposal is dropped, and
+            // so is a reply that arrives while a newer proposal still waits to be sent. Only the
+            // newest request changes local colors. The host gets the same id back through the
+            // direct call in SendProposalResult.
+            if (requestId != _proposalId || _sendPending)
                 return;
 
             bool wasPickerRequest = _awaitingPickerProposal;

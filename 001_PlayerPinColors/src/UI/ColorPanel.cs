@@ -736,6 +736,12 @@ namespace PlayerPinColors.UI
                 ReplaceDebugPicker();
             }
 
+            // An open secondary picker is closed so the primary one can take its place.
+            if (_pickerOpen && !_pickerIsPrimary)
+            {
+                CancelPicker();
+            }
+
             // When the panel is open the picker belongs to it; otherwise it stands alone.
             bool panelOpen = _panel != null && _panel.gameObject.activeInHierarchy;
             OpenPicker("Primary color", true, !panelOpen);

@@ -42,7 +42,7 @@ internal sealed class ScreenClampedDrag : MonoBehaviour, IBeginDragHandler, IDra
 
     public void OnBeginDrag(PointerEventData eventData)
     {
-        // Button 0 is the left button. Drags with any other button are ignored here and in OnDrag.
+        // Button 0 is the left button. Drags with any other button are ignored here, in OnDrag and in OnEndDrag.
         if (eventData.button != 0)
             return;
 
@@ -66,7 +66,7 @@ internal sealed class ScreenClampedDrag : MonoBehaviour, IBeginDragHandler, IDra
     public void OnEndDrag(PointerEventData eventData)
     {
         // Ending a drag only reports it; nothing is moved here.
-        if (!DebugCheckLog.Active)
+        if (eventData.button != 0 || !DebugCheckLog.Active)
             return;
 
         DebugCheckLog.Line($"Dragged the {WindowName}{(_clampedWhileDragging ? ", stopped at a screen edge" : string.Empty)}. {Describe(Target, Extras)}");

@@ -372,10 +372,10 @@ namespace PlayerPinColors
             // The range clamps values read from the file or typed in; for example, 60 becomes 50
             // and 2 becomes 5.
             MinimumPrimaryColorDifference = config.Bind(AdministrationSection, "Minimum Primary Color Difference (Delta E)",
-                25f,
+                UniqueColorReview.DefaultDeltaE,
                 new ConfigDescription(
                     "Minimum CIE76 ΔE between modded players' primary colors when server enforcement is enabled. From 5 (colors may be quite similar) to 50 (colors must be very different); the default is 25. Only admins can change this in game; it is synced from the server. While enforcement is on, raising it checks every color again: whoever registered a color first keeps it, and the others are asked to choose a new one (at once if online, otherwise at their next login). Lowering it doesn't ask anyone to choose again, because colors already far enough apart still are.",
-                    new AcceptableValueRange<float>(5f, 50f), AdminOnly(order--)));
+                    new AcceptableValueRange<float>(UniqueColorReview.MinDeltaE, UniqueColorReview.MaxDeltaE), AdminOnly(order--)));
             UniqueColorCheckScope = config.Bind(AdministrationSection, "Check Unique Colors Against",
                 UniqueColorScope.AllSavedCharacters,
                 new ConfigDescription(

@@ -580,7 +580,7 @@ namespace PlayerPinColors
                     taken.Add(entry.Value.Primary);
             }
 
-            // In World scope, saved colors of characters not online also count. The requester's
+            // In AllSavedCharacters scope, saved colors of characters not online also count. The requester's
             // platform id is passed along, or null when its character cannot be identified.
             if (ModConfig.UniqueColorCheckScope.Value == ModConfig.UniqueColorScope.AllSavedCharacters)
             {
@@ -955,7 +955,7 @@ namespace PlayerPinColors
             if (float.IsNaN(raw) || float.IsInfinity(raw))
                 Plugin.Log.LogWarning(
                     $"Invalid minimum color difference; using the default Delta E of " +
-                    $"{25f:0}.");
+                    $"{UniqueColorReview.DefaultDeltaE:0}.");
             return UniqueColorReview.Clamp(raw);
         }
 

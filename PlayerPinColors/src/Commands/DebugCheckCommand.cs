@@ -136,7 +136,7 @@ namespace PlayerPinColors.Commands
             ZPackage pkg = new();
             pkg.Write(ProtocolVersion);
             pkg.Write(message);
-            ZRoutedRpc.instance.InvokeRoutedRPC(peerId, RpcServerLog, new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(peerId, RpcServerLog, pkg);
         }
 
         private static void RPC_ServerLog(long sender, ZPackage pkg)
@@ -183,7 +183,7 @@ namespace PlayerPinColors.Commands
 
             ZPackage pkg = new();
             pkg.Write(ProtocolVersion);
-            ZRoutedRpc.instance.InvokeRoutedRPC(server.m_uid, RpcEnded, new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(server.m_uid, RpcEnded, pkg);
         }
 
         private static void RPC_Ended(long sender, ZPackage pkg)
@@ -248,7 +248,7 @@ namespace PlayerPinColors.Commands
             ZPackage pkg = new();
             pkg.Write(ProtocolVersion);
             pkg.Write(adminEnforced);
-            ZRoutedRpc.instance.InvokeRoutedRPC(server.m_uid, RpcRequest, new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(server.m_uid, RpcRequest, pkg);
 
             // The result comes later through RPC_Answer and is printed to _replyTo.
             Print(context, $"{name}: asking the server...");
@@ -305,7 +305,7 @@ namespace PlayerPinColors.Commands
                 Write(reply, answer!);
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, RpcAnswer, new object[] { reply });
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, RpcAnswer, reply);
         }
 
         /// <summary>

@@ -417,7 +417,7 @@ namespace PlayerPinColors.Debugging
                 }
 
                 // LogLevel is a flags value, so any overlap with Warning, Error or Fatal passes.
-                if (((int)eventArgs.Level & (int)(LogLevel.Warning | LogLevel.Error | LogLevel.Fatal)) == 0)
+                if ((eventArgs.Level & (LogLevel.Warning | LogLevel.Error | LogLevel.Fatal)) == 0)
                 {
                     return;
                 }

@@ -203,7 +203,7 @@ namespace PlayerPinColors.Debugging
                     return;
                 }
 
-                if (((int)eventArgs.Level & (int)(LogLevel.Warning | LogLevel.Error | LogLevel.Fatal)) == 0)
+                if ((eventArgs.Level & (LogLevel.Warning | LogLevel.Error | LogLevel.Fatal)) == 0)
                 {
                     return;
                 }

@@ -42,8 +42,8 @@ internal sealed class ScreenClampedDrag : MonoBehaviour, IBeginDragHandler, IDra
 
     public void OnBeginDrag(PointerEventData eventData)
     {
-        // Button 0 is the left button. Drags with any other button are ignored here, in OnDrag and in OnEndDrag.
-        if (eventData.button != 0)
+        // Drags with any button but the left one are ignored here, in OnDrag and in OnEndDrag.
+        if (eventData.button != PointerEventData.InputButton.Left)
             return;
 
         _pointerStart = eventData.position;
@@ -53,7 +53,7 @@ internal sealed class ScreenClampedDrag : MonoBehaviour, IBeginDragHandler, IDra
 
     public void OnDrag(PointerEventData eventData)
     {
-        if (eventData.button != 0)
+        if (eventData.button != PointerEventData.InputButton.Left)
             return;
 
         // The position is recomputed from the drag's start rather than added to each frame. After
@@ -66,7 +66,7 @@ internal sealed class ScreenClampedDrag : MonoBehaviour, IBeginDragHandler, IDra
     public void OnEndDrag(PointerEventData eventData)
     {
         // Ending a drag only reports it; nothing is moved here.
-        if (eventData.button != 0 || !DebugCheckLog.Active)
+        if (eventData.button != PointerEventData.InputButton.Left || !DebugCheckLog.Active)
             return;
 
         DebugCheckLog.Line($"Dragged the {WindowName}{(_clampedWhileDragging ? ", stopped at a screen edge" : string.Empty)}. {Describe(Target, Extras)}");

@@ -107,10 +107,10 @@ namespace PlayerPinColors.Patches
             }
 
             List<Minimap.PinData> pins = PlayerPins(__instance);
-            List<ZNet.PlayerInfo> ownersById = TemporaryPlayerInfo(__instance);
+            List<ZNet.PlayerInfo> owners = TemporaryPlayerInfo(__instance);
 
             // Index N of one list pairs with index N of the other.
-            int count = Mathf.Min(pins.Count, ownersById.Count);
+            int count = Mathf.Min(pins.Count, owners.Count);
             for (int i = 0; i < count; i++)
             {
                 Minimap.PinData pin = pins[i];
@@ -123,7 +123,7 @@ namespace PlayerPinColors.Patches
                 // plain pin back even if it was recoloured earlier.
                 Sprite sprite = pin.m_icon;
                 PlayerColorSet colors;
-                if (ColorSync.TryGet(ownersById[i].m_characterID, out colors))
+                if (ColorSync.TryGet(owners[i].m_characterID, out colors))
                 {
                     // GetCached can return null; the pin then keeps its vanilla sprite.
                     sprite = PinRecolor.GetCached(pin.m_icon, colors.Primary, colors.Secondary) ?? pin.m_icon;

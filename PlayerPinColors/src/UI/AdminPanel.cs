@@ -453,10 +453,10 @@ namespace PlayerPinColors.UI
             background.color = index % 2 == 1 ? StripeColor : Color.clear;
             background.raycastTarget = false;
 
-            var row2 = new Row { Entry = entry, Toggle = AddCheckbox(gui, row) };
+            var listedRow = new Row { Entry = entry, Toggle = AddCheckbox(gui, row) };
             // Restores the checkbox for a character that stays selected across a refresh.
-            row2.Toggle.isOn = Selected.Contains(entry.Key);
-            row2.Toggle.onValueChanged.AddListener(on =>
+            listedRow.Toggle.isOn = Selected.Contains(entry.Key);
+            listedRow.Toggle.onValueChanged.AddListener(on =>
             {
                 // SetAllSelected updates Selected itself and resets once at the end, so per-row
                 // work is skipped while it sets many toggles.
@@ -494,7 +494,7 @@ namespace PlayerPinColors.UI
                 AddCell(gui, row, "Online", OnlineColumn, OnlineTextColor);
             }
 
-            return row2;
+            return listedRow;
         }
 
         private static void AddCell(GUIManager gui, RectTransform row, string text, Column column, Color color)

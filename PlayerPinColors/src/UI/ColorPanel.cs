@@ -205,8 +205,8 @@ namespace PlayerPinColors.UI
             // True when the panel sits more than 1 unit (squared distance over 1) from where
             // PlacePanel last put it, which means the player has dragged it. A panel left where it
             // was put is always re-placed.
-            bool panelOpen = (_panel.anchoredPosition - _panelPlacedAt).sqrMagnitude > 1f;
-            if (forcePanel || !panelOpen)
+            bool panelMoved = (_panel.anchoredPosition - _panelPlacedAt).sqrMagnitude > 1f;
+            if (forcePanel || !panelMoved)
             {
                 PlacePanel(point);
             }
@@ -229,12 +229,12 @@ namespace PlayerPinColors.UI
             // rows put it above.
             bool below = point.y > 0.75f;
             _panel.pivot = new Vector2(point.x, below ? 1f : 0f);
-            float edge = Mathf.Lerp(corners[0].x, corners[2].x, point.x);
+            float x = Mathf.Lerp(corners[0].x, corners[2].x, point.x);
             // Below: the panel's top edge (pivot y 1) sits Gap under the button's bottom. Above:
             // its bottom edge sits Gap over the button's top.
-            float span = below ? corners[0].y - gap.y : corners[2].y + gap.y;
+            float y = below ? corners[0].y - gap.y : corners[2].y + gap.y;
             // Only the x and y are moved, so the panel keeps the z it got when it was created.
-            _panel.position = new Vector3(edge, span, _panel.position.z);
+            _panel.position = new Vector3(x, y, _panel.position.z);
             _panelPlacedAt = _panel.anchoredPosition;
             ClampPanel();
         }
@@ -497,7 +497,7 @@ namespace PlayerPinColors.UI
             });
 
             AddText("Keep vanilla name color", _panel, left, new Vector2(214f, -186f),
-                gui.AveriaSerifBold, 16, gui.ValheimBeige, 300f, SuggestionBlockSize, TextAnchor.MiddleLeft);
+                gui.AveriaSerifBold, 16, gui.ValheimBeige, 300f, 30f, TextAnchor.MiddleLeft);
 
             _previewIcon = CreateImage("Preview", _panel, _liveSprite);
             RectTransform previewRect = _previewIcon.rectTransform;
@@ -1049,7 +1049,7 @@ namespace PlayerPinColors.UI
                             float distance = offset.magnitude;
                             float angle = Mathf.Atan2(offset.y, offset.x) * Mathf.Rad2Deg;
                             bool gap = angle > 30f && angle < 90f;
-                            bool ring = distance >= SuggestionNoteExtraHeight && distance <= 26f && !gap;
+                            bool ring = distance >= 18f && distance <= 26f && !gap;
                             if (ring || InTriangle(point, headBack, sharp, wing))
                             {
                                 coverage += 1f / 16f;

@@ -580,8 +580,9 @@ namespace PlayerPinColors
                     taken.Add(entry.Value.Primary);
             }
 
-            // In AllSavedCharacters scope, saved colors of characters not online also count. The requester's
-            // platform id is passed along, or null when its character cannot be identified.
+            // In AllSavedCharacters scope, saved colors of characters not online also count. The
+            // requester's platform id is passed along, or null when its character cannot be
+            // identified.
             if (ModConfig.UniqueColorCheckScope.Value == ModConfig.UniqueColorScope.AllSavedCharacters)
             {
                 string platformId = TryGetCharacter(peerId, out CharacterIdentity character) ? character.PlatformId : null;
